@@ -199,6 +199,10 @@ namespace Tellevio.Message
                             {
                                 string temp;
                                 temp = sr.ReadLine();
+                                if (temp == null)
+                                {
+                                    break;
+                                }
                                 if (temp != null && temp != "")
                                 {
                                     ParseMessage(temp);
@@ -242,12 +246,12 @@ namespace Tellevio.Message
                 try
                 {
                     CallbackMessage("Starting " + ApplicationName + " Meassge Sever");
-                    pipeServer = new NamedPipeServerStream(ServerPipeName, PipeDirection.Out, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    pipeServer = new NamedPipeServerStream(ServerPipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     ReconnectServer = false;
                     CallbackMessage(ApplicationName + " Message Server wait for conection");
+                    IAsyncResult pIAsyncResult = pipeServer.BeginWaitForConnection(new AsyncCallback(PipeConnected), this);
                     do
                     {
-                        IAsyncResult pIAsyncResult = pipeServer.BeginWaitForConnection(new AsyncCallback(PipeConnected), this);
                         if (pIAsyncResult.AsyncWaitHandle.WaitOne(500) == true)
                         {
                             pipeServer.EndWaitForConnection(pIAsyncResult);
