@@ -44,6 +44,7 @@ namespace Tellevio.Message
         bool ReconnectServer = false;
         bool ServerConnected = false;
         bool ClientConnected = false;
+        object MessageLock = new object();
          public TellevioMessage(ITellevioMessage Message)
         {
             Application_Form = Message.ApplicationForm;
@@ -70,16 +71,24 @@ namespace Tellevio.Message
         {
             try
             {
-                ClosePipe = true;
-                if (ServerConnected == true)
+                lock (MessageLock)
                 {
-                    MessageString = "Close";
-                    MessageToSend = true;
-                }
-                else
-                {
-                    bg_Worker_Server.CancelAsync();
-                    bg_Worker_Client.CancelAsync();
+                    // a message still waiting for the server worker goes out before "Close"
+                    while (MessageToSend == true && ServerConnected == true)
+                    {
+                        Thread.Sleep(10);
+                    }
+                    ClosePipe = true;
+                    if (ServerConnected == true)
+                    {
+                        MessageString = "Close";
+                        MessageToSend = true;
+                    }
+                    else
+                    {
+                        bg_Worker_Server.CancelAsync();
+                        bg_Worker_Client.CancelAsync();
+                    }
                 }
             }
             catch (Exception ex)
@@ -91,10 +100,18 @@ namespace Tellevio.Message
 
         public void SendMessage(string Text)
         {
-            if (IsConnected == true)
+            lock (MessageLock)
             {
-                MessageString = TargateApplicationName + " " + Text;
-                MessageToSend = true;
+                // wait until the server worker has written the message before
+                while (MessageToSend == true && IsConnected == true)
+                {
+                    Thread.Sleep(10);
+                }
+                if (IsConnected == true)
+                {
+                    MessageString = TargateApplicationName + " " + Text;
+                    MessageToSend = true;
+                }
             }
         }
 

@@ -124,6 +124,10 @@ namespace Tellevio.Message.Tests
                 Assert.True(Wait(() => connected == 2 && a.IsConnected == true && b.IsConnected == true));
                 a.SendMessage("hello");
                 Assert.True(Wait(() => formB.Got("hello")));
+                // Two sends in a row: the second must not overwrite the first before it is written.
+                a.SendMessage("one");
+                a.SendMessage("two");
+                Assert.True(Wait(() => formB.Got("one") && formB.Got("two")));
                 b.SendMessage("hello A");
                 Assert.True(Wait(() => formA.Got("hello A")));
                 a.Stop();
@@ -165,8 +169,9 @@ namespace Tellevio.Message.Tests
                 TellevioMessage a = new TellevioMessage(formA);
                 TellevioMessage b = new TellevioMessage(formB);
                 Assert.True(Wait(() => a.IsConnected == true && b.IsConnected == true));
+                b.SendMessage("bye");
                 b.Stop();
-                Assert.True(Wait(() => a.IsConnected == false && Closed(formB)));
+                Assert.True(Wait(() => a.IsConnected == false && Closed(formB) && formA.Got("bye")));
                 b = new TellevioMessage(formB);
                 Assert.True(Wait(() => a.IsConnected == true && b.IsConnected == true));
                 a.SendMessage("again");
