@@ -132,7 +132,7 @@ namespace Tellevio.Message
             {
                 if (Application_Form.InvokeRequired == true)
                 {
-                    Application_Form.Invoke(new Delegate_MessageCallback(Callback), text);
+                    Application_Form.Invoke(Callback, text);
                 }
                 else
                 {
@@ -144,7 +144,7 @@ namespace Tellevio.Message
             {
                 if (Application_WPF.Dispatcher.CheckAccess() == false)
                 {
-                    Application_WPF.Dispatcher.Invoke(new Delegate_MessageCallback(Callback), System.Windows.Threading.DispatcherPriority.Normal, new object[] { text });
+                    Application_WPF.Dispatcher.Invoke(Callback, System.Windows.Threading.DispatcherPriority.Normal, new object[] { text });
                 }
                 else
                 {
