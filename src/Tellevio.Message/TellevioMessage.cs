@@ -73,11 +73,7 @@ namespace Tellevio.Message
             {
                 lock (MessageLock)
                 {
-                    // a message still waiting for the server worker goes out before "Close"
-                    while (MessageToSend == true && ServerConnected == true)
-                    {
-                        Thread.Sleep(10);
-                    }
+                    WaitForMessageWritten();
                     ClosePipe = true;
                     if (ServerConnected == true)
                     {
@@ -102,16 +98,21 @@ namespace Tellevio.Message
         {
             lock (MessageLock)
             {
-                // wait until the server worker has written the message before
-                while (MessageToSend == true && IsConnected == true)
-                {
-                    Thread.Sleep(10);
-                }
+                WaitForMessageWritten();
                 if (IsConnected == true)
                 {
                     MessageString = TargateApplicationName + " " + Text;
                     MessageToSend = true;
                 }
+            }
+        }
+
+        private void WaitForMessageWritten()
+        {
+            // a message still waiting for the server worker goes out before the next one, or "Close", is set
+            while (MessageToSend == true && ServerConnected == true)
+            {
+                Thread.Sleep(10);
             }
         }
 
